@@ -9,7 +9,6 @@ using SharpDX.MediaFoundation;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using System.Windows;
-using Grasshopper.GUI;
 
 namespace TAD_GIF
 {

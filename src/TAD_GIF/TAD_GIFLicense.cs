@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Windows;
 using Grasshopper.Kernel;
-using Grasshopper.Plugin;
 
 namespace TAD_GIF
 {
