@@ -143,6 +143,7 @@ namespace TAD_GIF
                     }
                     else
                     {
+                        globalColorTableSize = ms.GetBuffer()[10] & 0x7;   // フレームごとのグローバルカラーテーブルサイズ
                         ms.Position += 13;
                     }
                     if (hasGlobalTable)
@@ -155,7 +156,7 @@ namespace TAD_GIF
                         ms.Position += 8;
                     }
                     var imageDescriptor = ReadBytes(ms, 10);
-                    if (!hasGlobalTable)
+                    if (!hasGlobalTable || (imageDescriptor[9] & 0x80) != 0)    // ローカルカラーテーブルがあればそれを使う
                     {
                         if ((imageDescriptor[9] & 0x80) == 0)
                             throw new Exception("Not found color table.");
