@@ -181,7 +181,7 @@ namespace TAD_GIF
                         // Seek to frame
                         long time = i * 10000000L;
 
-                        if (lDuration < time)
+                        if (lDuration <= time)
                         {
                             break;
                         }
