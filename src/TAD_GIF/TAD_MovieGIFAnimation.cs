@@ -195,7 +195,7 @@ namespace TAD_GIF
                             out flags, 
                             out long iTimeStamp );
 
-                        while(iTimeStamp < time )
+                        while((pSample == null || iTimeStamp < time) && (flags & SourceReaderFlags.EndOfStream) == 0)
                         {
                             pSample = pReader.ReadSample(
                             SourceReaderIndex.FirstVideoStream,
@@ -205,7 +205,10 @@ namespace TAD_GIF
                             out iTimeStamp);
                         }
 
-
+                        if (pSample == null)
+                        {
+                            break;
+                        }
 
                         using (MediaBuffer pBuffer = pSample.ConvertToContiguousBuffer())
                         {

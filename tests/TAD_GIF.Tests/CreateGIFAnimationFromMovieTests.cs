@@ -20,16 +20,21 @@ public class CreateGIFAnimationFromMovieTests
         return (List<Bitmap>)args[4];
     }
 
+    private static string MakeClip(string inputs)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(dir);
+        string movie = Path.Combine(dir, "clip.mp4");
+        Process.Start(new ProcessStartInfo("ffmpeg", $"-v error {inputs} -r 25 -pix_fmt yuv420p \"{movie}\"") { UseShellExecute = false }).WaitForExit();
+        return movie;
+    }
+
     [Fact(Timeout = 120000)]
     public async Task CreateImageFromMovie_GivesAFrameEachSecondToTheClipsEnd()
     {
         // 1秒ずつ赤・緑・青の3.000秒の動画
-        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        Directory.CreateDirectory(dir);
-        string movie = Path.Combine(dir, "clip.mp4");
-        Process.Start(new ProcessStartInfo("ffmpeg",
-            "-v error -f lavfi -i color=red:s=64x48:d=1 -f lavfi -i color=lime:s=64x48:d=1 -f lavfi -i color=blue:s=64x48:d=1 " +
-            $"-filter_complex concat=n=3 -r 25 -pix_fmt yuv420p \"{movie}\"") { UseShellExecute = false }).WaitForExit();
+        string movie = MakeClip("-f lavfi -i color=red:s=64x48:d=1 -f lavfi -i color=lime:s=64x48:d=1 -f lavfi -i color=blue:s=64x48:d=1 -filter_complex concat=n=3");
+        string dir = Path.GetDirectoryName(movie);
 
         List<Bitmap> all = await Task.Run(() => CreateImageFromMovie(movie, 0, 300));
         List<Bitmap> part = await Task.Run(() => CreateImageFromMovie(movie, 1, 2));
@@ -48,5 +53,17 @@ public class CreateGIFAnimationFromMovieTests
         using (var image = new Bitmap(gif))
             Assert.Equal(3, image.GetFrameCount(FrameDimension.Time));
         Directory.Delete(dir, true);
+    }
+
+    [Fact(Timeout = 120000)]
+    public async Task CreateImageFromMovie_StopsAfterTheLastFrameWhenTheSoundRunsLonger()
+    {
+        // 3秒の動画と4.5秒の音声: 3秒と4秒は最後のフレームの後、長さの内
+        string movie = MakeClip("-f lavfi -i color=red:s=64x48:d=3 -f lavfi -i anullsrc=d=4.5");
+
+        List<Bitmap> frames = await Task.Run(() => CreateImageFromMovie(movie, 0, 300));
+
+        Assert.Equal(3, frames.Count);
+        Directory.Delete(Path.GetDirectoryName(movie), true);
     }
 }
