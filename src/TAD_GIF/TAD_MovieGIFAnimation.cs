@@ -101,7 +101,7 @@ namespace TAD_GIF
                 //パラメータ調整
                 if (Duration < 1) Duration = 1;
                 else if (10 < Duration) Duration = 10;
-                Duration = (System.UInt16)(Duration * 10);
+                Duration = Duration * 10;
 
                 if (Count < 0) Count = 0;
 
