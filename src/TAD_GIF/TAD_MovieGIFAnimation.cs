@@ -179,7 +179,7 @@ namespace TAD_GIF
                         rect.Height = (int)(lFrameSize & 0x00000000ffffffff);
 
                         // Seek to frame
-                        long time = i * 10000000L;
+                        long time = i * TimeSpan.TicksPerSecond;
 
                         if (lDuration <= time)
                         {
